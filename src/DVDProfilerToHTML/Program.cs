@@ -119,17 +119,17 @@ namespace MelviLin.DVDProfilerToHTML
                     myObject.DVD = dvdList.ToArray();
                 }
 
-                string[] tokens = frameSetFile.Split("\\".ToCharArray());
+                string[] tokens = frameSetFile.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
-                fileName = targetPath + "\\" + tokens[tokens.Length - 1];
+                fileName = Path.Combine(targetPath, tokens[tokens.Length - 1]);
 
                 File.Copy(frameSetFile, fileName, true);
 
                 using (var menuReader = new StreamReader(menuFile))
                 {
-                    tokens = menuFile.Split("\\".ToCharArray());
+                    tokens = menuFile.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
-                    fileName = targetPath + "\\" + tokens[tokens.Length - 1];
+                    fileName = Path.Combine(targetPath, tokens[tokens.Length - 1]);
 
                     using (var menuWriter = new StreamWriter(fileName, false, menuReader.CurrentEncoding))
                     {
@@ -143,7 +143,7 @@ namespace MelviLin.DVDProfilerToHTML
                     {
                         using (var contentReader = new StreamReader(contentFile))
                         {
-                            fileName = targetPath + "\\" + dvd.ID + ".html";
+                            fileName = Path.Combine(targetPath, dvd.ID + ".html");
 
                             using (var contentWriter = new StreamWriter(fileName, false, contentReader.CurrentEncoding))
                             {
