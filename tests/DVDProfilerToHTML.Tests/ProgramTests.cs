@@ -55,6 +55,7 @@ namespace MelviLin.DVDProfilerToHTML.Tests
             Assert.Contains("<h1>Amélie</h1>", Page("0234567890123"));
             Assert.Contains("<h1>Metropolis</h1>", Page("0345678901234"));
             Assert.Contains("<li>Orson Welles as Harry Lime</li>", Page("0123456789012"));
+            Assert.Contains("<li>Carol Reed, Director</li>", Page("0123456789012"));
         }
 
         [Theory]

@@ -70,7 +70,10 @@ namespace MelviLin.DVDProfiler.DVDProfilerXML.Version351
         public String Extras { get; set; }
     }
 
-    public class ActorType
+    /// <summary>
+    /// The attributes that an &lt;Actor&gt; and a &lt;Credit&gt; share.
+    /// </summary>
+    public class PersonType
     {
         [XmlAttribute]
         public String FirstName { get; set; }
@@ -85,10 +88,13 @@ namespace MelviLin.DVDProfiler.DVDProfilerXML.Version351
         public String BirthYear { get; set; }
 
         [XmlAttribute]
-        public String Role { get; set; }
-
-        [XmlAttribute]
         public String CreditedAs { get; set; }
+    }
+
+    public class ActorType : PersonType
+    {
+        [XmlAttribute]
+        public String Role { get; set; }
 
         [XmlAttribute]
         public String Voice { get; set; }
@@ -97,27 +103,12 @@ namespace MelviLin.DVDProfiler.DVDProfilerXML.Version351
         public String Uncredited { get; set; }
     }
 
-    public class CrewMemberType
+    public class CrewMemberType : PersonType
     {
-        [XmlAttribute]
-        public String FirstName { get; set; }
-
-        [XmlAttribute]
-        public String MiddleName { get; set; }
-
-        [XmlAttribute]
-        public String LastName { get; set; }
-
-        [XmlAttribute]
-        public String BirthYear { get; set; }
-
         [XmlAttribute]
         public String CreditType { get; set; }
 
         [XmlAttribute]
         public String CreditSubtype { get; set; }
-
-        [XmlAttribute]
-        public String CreditedAs { get; set; }
     }
 }
