@@ -184,7 +184,7 @@ namespace MelviLin.DVDProfilerToHTML
 
         private static bool CheckForAttribute(String line, StreamWriter sw, object obj)
         {
-            var attributeRegex = new Regex(@"(#Attribute:(?'AttributeName'[A-Za-z]+)#)+");
+            var attributeRegex = new Regex(@"#Attribute:(?'AttributeName'[A-Za-z]+)#");
 
             MatchCollection attributeMatches = attributeRegex.Matches(line);
 
@@ -291,7 +291,7 @@ namespace MelviLin.DVDProfilerToHTML
                         {
                             Match elseAttributeIsSetmatch = elseAttributeIsSetRegex.Match(line);
 
-                            if (elseAttributeIsSetmatch.Success)
+                            if (elseAttributeIsSetmatch.Success && beginCount == 0)
                             {
                                 ifPart = false;
 
@@ -602,7 +602,7 @@ namespace MelviLin.DVDProfilerToHTML
 
         private static void ProcessMemoryStream(StreamWriter sw, StringBuilder block, object obj)
         {
-            using (var ms = new MemoryStream(Encoding.Default.GetBytes(block.ToString())))
+            using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(block.ToString())))
             {
                 using (var sr = new StreamReader(ms))
                 {

@@ -75,6 +75,18 @@ namespace MelviLin.DVDProfilerToHTML.Tests
         }
 
         [Fact]
+        public void NestedConditionsKeepTheirOwnElseAndAttributesMayTouch()
+        {
+            Convert(
+                "<DVD><ID>1</ID><SortTitle>A</SortTitle><Title>T</Title></DVD>",
+                "",
+                "#IfAttributeIsSet:Title#\n#Attribute:ID##Attribute:Title#\n#IfAttributeIsSet:Notes#\nnotes\n#ElseAttributeIsSet#\nno notes\n"
+                + "#EndIfAttributeIsSet#\n#ElseAttributeIsSet#\nno title\n#EndIfAttributeIsSet#\n");
+
+            Assert.Equal(new[] { "1T", "no notes" }, Lines(Page("1")));
+        }
+
+        [Fact]
         public void ObjectsAndListsRepeatForEachValue()
         {
             Convert(
