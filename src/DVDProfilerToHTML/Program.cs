@@ -226,11 +226,11 @@ namespace MelviLin.DVDProfilerToHTML
 
                 if (o != null)
                 {
-                    line = line.Replace("#Attribute:" + originalPropertyName + "#", o.ToString()).TrimEnd(new char[0]);
+                    line = line.Replace("#Attribute:" + originalPropertyName + "#", o.ToString()).TrimEnd();
                 }
                 else
                 {
-                    line = line.Replace("#Attribute:" + originalPropertyName + "#", "").TrimEnd(new char[0]);
+                    line = line.Replace("#Attribute:" + originalPropertyName + "#", "").TrimEnd();
                 }
             }
 
@@ -260,7 +260,7 @@ namespace MelviLin.DVDProfilerToHTML
                 StringBuilder elseAttributeIsSetStringBuilder = null;
 
                 String strippedLine =
-                    line.Replace("#IfAttributeIsSet:" + attributeName + "#", "").TrimEnd(new char[0]);
+                    line.Replace("#IfAttributeIsSet:" + attributeName + "#", "").TrimEnd();
 
                 if (!String.IsNullOrEmpty(strippedLine))
                 {
@@ -298,7 +298,7 @@ namespace MelviLin.DVDProfilerToHTML
                                 ifAttributeIsSetStringBuilder = ifAttributeIsSetBlock;
                                 ifAttributeIsSetBlock = new StringBuilder();
 
-                                strippedLine = line.Replace("#ElseAttributeIsSet#", "").TrimEnd(new char[0]);
+                                strippedLine = line.Replace("#ElseAttributeIsSet#", "").TrimEnd();
 
                                 if (!String.IsNullOrEmpty(strippedLine))
                                 {
@@ -314,7 +314,7 @@ namespace MelviLin.DVDProfilerToHTML
                         {
                             if (beginCount == 0)
                             {
-                                strippedLine = line.Replace("#EndIfAttributeIsSet#", "").TrimEnd(new char[0]);
+                                strippedLine = line.Replace("#EndIfAttributeIsSet#", "").TrimEnd();
 
                                 if (!String.IsNullOrEmpty(strippedLine))
                                 {
@@ -419,7 +419,7 @@ namespace MelviLin.DVDProfilerToHTML
 
                 var endOfObjectRegex = new Regex(@"#EndOfObject#");
 
-                String strippedLine = line.Replace("#BeginOfObject:" + objectName + "#", "").TrimEnd(new char[0]);
+                String strippedLine = line.Replace("#BeginOfObject:" + objectName + "#", "").TrimEnd();
 
                 if (!String.IsNullOrEmpty(strippedLine))
                 {
@@ -454,7 +454,7 @@ namespace MelviLin.DVDProfilerToHTML
                         {
                             if (beginCount == 0)
                             {
-                                strippedLine = line.Replace("#EndOfObject#", "").TrimEnd(new char[0]);
+                                strippedLine = line.Replace("#EndOfObject#", "").TrimEnd();
 
                                 if (!String.IsNullOrEmpty(strippedLine))
                                 {
@@ -516,7 +516,7 @@ namespace MelviLin.DVDProfilerToHTML
 
                 var endOfListRegex = new Regex(@"#EndOfList#");
 
-                String strippedLine = line.Replace("#BeginOfList:" + listName + "#", "").TrimEnd(new char[0]);
+                String strippedLine = line.Replace("#BeginOfList:" + listName + "#", "").TrimEnd();
 
                 if (!String.IsNullOrEmpty(strippedLine))
                 {
@@ -551,7 +551,7 @@ namespace MelviLin.DVDProfilerToHTML
                         {
                             if (beginCount == 0)
                             {
-                                strippedLine = line.Replace("#EndOfList#", "").TrimEnd(new char[0]);
+                                strippedLine = line.Replace("#EndOfList#", "").TrimEnd();
 
                                 if (!String.IsNullOrEmpty(strippedLine))
                                 {
