@@ -273,9 +273,9 @@ namespace MelviLin.DVDProfilerToHTML
                 {
                     line = sr.ReadLine();
 
-                    Match beginIfAttributeIsSetmatch = ifAttributeIsSetRegex.Match(line);
+                    Match nestedIfAttributeIsSetMatch = ifAttributeIsSetRegex.Match(line);
 
-                    if (beginIfAttributeIsSetmatch.Success)
+                    if (nestedIfAttributeIsSetMatch.Success)
                     {
                         beginCount++;
 
@@ -289,9 +289,9 @@ namespace MelviLin.DVDProfilerToHTML
 
                         if (!endIfAttributeIsSetMatch.Success)
                         {
-                            Match elseAttributeIsSetmatch = elseAttributeIsSetRegex.Match(line);
+                            Match elseAttributeIsSetMatch = elseAttributeIsSetRegex.Match(line);
 
-                            if (elseAttributeIsSetmatch.Success && beginCount == 0)
+                            if (elseAttributeIsSetMatch.Success && beginCount == 0)
                             {
                                 ifPart = false;
 
@@ -432,9 +432,9 @@ namespace MelviLin.DVDProfilerToHTML
                 {
                     line = sr.ReadLine();
 
-                    Match beginOfObjectmatch = beginOfObjectRegex.Match(line);
+                    Match nestedBeginOfObjectMatch = beginOfObjectRegex.Match(line);
 
-                    if (beginOfObjectmatch.Success)
+                    if (nestedBeginOfObjectMatch.Success)
                     {
                         beginCount++;
 
@@ -529,9 +529,9 @@ namespace MelviLin.DVDProfilerToHTML
                 {
                     line = sr.ReadLine();
 
-                    Match beginOfListmatch = beginOfListRegex.Match(line);
+                    Match nestedBeginOfListMatch = beginOfListRegex.Match(line);
 
-                    if (beginOfListmatch.Success)
+                    if (nestedBeginOfListMatch.Success)
                     {
                         beginCount++;
 
