@@ -108,15 +108,15 @@ namespace MelviLin.DVDProfilerToHTML
             {
                 var xmlSerializer = new XmlSerializer(typeof(CollectionType351));
 
-                var myObject = (CollectionType351)xmlSerializer.Deserialize(fsReader);
+                var collection = (CollectionType351)xmlSerializer.Deserialize(fsReader);
 
-                if (myObject.DVD != null)
+                if (collection.DVD != null)
                 {
-                    var dvdList = new List<DVDType>(myObject.DVD);
+                    var dvdList = new List<DVDType>(collection.DVD);
 
                     dvdList.Sort(CompareDVD);
 
-                    myObject.DVD = dvdList.ToArray();
+                    collection.DVD = dvdList.ToArray();
                 }
 
                 string[] tokens = frameSetFile.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
@@ -133,13 +133,13 @@ namespace MelviLin.DVDProfilerToHTML
 
                     using (var menuWriter = new StreamWriter(fileName, false, menuReader.CurrentEncoding))
                     {
-                        ProcessObject(menuReader, menuWriter, myObject);
+                        ProcessObject(menuReader, menuWriter, collection);
                     }
                 }
 
-                if (myObject.DVD != null && myObject.DVD.Length > 0)
+                if (collection.DVD != null && collection.DVD.Length > 0)
                 {
-                    foreach (DVDType dvd in myObject.DVD)
+                    foreach (DVDType dvd in collection.DVD)
                     {
                         using (var contentReader = new StreamReader(contentFile))
                         {
